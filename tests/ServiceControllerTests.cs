@@ -31,6 +31,13 @@ namespace DsServiceController {
             Assert.Equal(after, Read("AudioSrv"));
         }
 
+        [Fact]
+        public void ExampleStartsServiceThroughHelper() {
+            Write("AudioSrv", "Stopped disabled");
+            Assert.Contains("Audio is running", Run("Example.exe", "Audio"));
+            Assert.Equal("Running auto", Read("AudioSrv"));
+        }
+
         [Theory]
         [InlineData("Running auto", false)]
         [InlineData("StartPending auto", true)]
