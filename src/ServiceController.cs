@@ -120,9 +120,14 @@ namespace DsServiceController {
 
         public void WaitForStatus(ServiceType type, ServiceControllerStatus status, TimeSpan timeOut) {
             var serviceController = new System.ServiceProcess.ServiceController(GetName(type));
-            // Throws System.ServiceProcess.TimeoutException if the state is not reached within
-            // timeOut.
-            serviceController.WaitForStatus(status, timeOut);
+            try {
+                // Throws System.ServiceProcess.TimeoutException if the state is not reached within
+                // timeOut.
+                serviceController.WaitForStatus(status, timeOut);
+            }
+            finally {
+                serviceController.Close();
+            }
         }
     }
 }
