@@ -12,10 +12,9 @@ namespace DsServiceController {
 
     public class ServiceController : ISystemServices {
         public void Start(ServiceType serviceType) {
-            ProcessStartInfo processStartInfo = CreateProcessStartInfo(serviceType);
             // Starts this same executable with the service name as its argument, so the tray app
             // itself never calls the service controller directly.
-            using (var process = new Process {StartInfo = processStartInfo})
+            using (var process = new Process {StartInfo = CreateProcessStartInfo(serviceType)})
                 try {
                     process.Start();
                     // Waits at most four seconds; Start returns then even if the helper is still
